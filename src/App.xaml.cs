@@ -215,11 +215,12 @@ public partial class App : Application
     {
         switch (id)
         {
-            // The returned tasks are discarded, so the hotkey handler never waits on reading.
-            case 1: _ = _readerActions?.ReadCurrentSelection(); break;
+            // The reader actions hand the text to the controller and return, so the hotkey
+            // handler never waits on reading.
+            case 1: _readerActions?.ReadCurrentSelection(); break;
             case 2: _readerActions?.Stop(); break;
             case 3: _readerActions?.TogglePauseResume(); break;
-            case 4: _ = _readerActions?.ReadClipboard(); break;
+            case 4: _readerActions?.ReadClipboard(); break;
         }
     }
 

@@ -59,9 +59,9 @@ namespace DorreTix.Services
             // playing). With the default HotkeyWhilePlaying setting this toggles pause/resume.
             if (isPlaying)
             {
-                // Any setting other than Stop toggles. With Stop, this path does nothing, and the
-                // capture-nothing case stays silent.
-                if (settings.HotkeyWhilePlaying != HotkeyAction.Stop)
+                // Any setting other than ReadNewSelection toggles. With ReadNewSelection, this path
+                // does nothing, and the capture-nothing case stays silent.
+                if (settings.HotkeyWhilePlaying != HotkeyPlayingBehavior.ReadNewSelection)
                     _controller.TogglePauseResume();
                 return;
             }

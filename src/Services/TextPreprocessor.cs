@@ -170,7 +170,7 @@ public sealed class TextPreprocessor : ITextPreprocessor
         return !char.IsLetterOrDigit(text[index]);
     }
 
-    public (string prepared, IReadOnlyList<SentenceSpan> spans) Segment(string? prepared)
+    public (string CleanedText, IReadOnlyList<SentenceSpan> Spans) Segment(string? prepared)
     {
         var text = prepared ?? string.Empty;
         var spans = new List<SentenceSpan>();

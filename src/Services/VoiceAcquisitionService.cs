@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text;
-using DorreTix.Diagnostics;
 using DorreTix.Models;
 using DorreTix.Speech;
 using ICSharpCode.SharpZipLib.BZip2;
@@ -104,7 +103,7 @@ public sealed class VoiceAcquisitionService : IVoiceAcquisitionService
         }
     }
 
-    public async Task<bool> InstallKokoroAsync(IProgress<(double percent, string stage)>? progress, CancellationToken ct)
+    public async Task<bool> InstallKokoroAsync(IProgress<(double Progress, string? Message)>? progress, CancellationToken ct)
     {
         try
         {

@@ -2,7 +2,6 @@ using System.IO;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DorreTix.Diagnostics;
 using DorreTix.Models;
 
 namespace DorreTix.Services;

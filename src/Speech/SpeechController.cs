@@ -174,8 +174,7 @@ namespace DorreTix.Speech
                 rate: baseSettings.Rate,
                 volume: baseSettings.Volume,
                 speedMultiplier: baseSettings.SpeedMultiplier,
-                pauseScale: 1.0,
-                wordHighlight: false);
+                pauseScale: 1.0);
 
             lock (_gate)
             {

@@ -44,7 +44,7 @@ public partial class TrayViewModel : ObservableObject
         {
             // Once an update is staged, this click installs it and shuts the app down instead of
             // checking again.
-            _updates.ApplyStagedUpdate(restart: true);
+            _updates.ApplyStagedUpdate(relaunch: true);
             _nav.ExitApplication();
             return;
         }
@@ -52,7 +52,7 @@ public partial class TrayViewModel : ObservableObject
         _notify?.Invoke("DorreTix", "Checking for updates…");
         // Only a null result produces a message here; a found update gets no notice from this
         // command.
-        var update = await _updates.CheckAsync(silent: true);
+        var update = await _updates.CheckAsync(autoDownload: true);
         if (update == null) _notify?.Invoke("DorreTix", "You're on the latest version (" + AppInfo.Version + ").");
     }
 

@@ -1,14 +1,10 @@
 using System.Windows;
+using DorreTix.Models;
 
 namespace DorreTix.UI;
 
 public partial class SplashWindow : Window
 {
-    public SplashWindow()
-    {
-        InitializeComponent();
-    }
-
     protected override void OnInitialized(EventArgs e)
     {
         base.OnInitialized(e);
