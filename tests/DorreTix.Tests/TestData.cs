@@ -1,0 +1,23 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+// The tests share one per-user data folder, the kokoro model and the clipboard, so they run one
+// at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DorreTix.Tests;
+
+internal static class TestData
+{
+    /// <summary>
+    /// Points the per-user config folder (ApplicationData on Linux) at a temporary folder before
+    /// AppInfo is first used, so settings, logs, downloads and voices never touch the user's own.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryDataFolder()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "dorretix-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+    }
+}
