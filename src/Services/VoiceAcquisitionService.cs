@@ -116,12 +116,12 @@ public sealed class VoiceAcquisitionService : IVoiceAcquisitionService
 
             var tmp = Path.Combine(AppInfo.DownloadsDirectory, "kokoro-en-v0_19.tar.bz2");
             progress?.Report((0, "Downloading neural voices…"));
-            using (var response = await Http.GetAsync("https://github.com/k2-fsa/sherpa-onnx/releases/download/tts-models/kokoro-en-v0_19.tar.bz2", HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
+            using (var response = await Http.GetAsync(KokoroModel.BundleUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
                 // With no Content-Length the total falls back to a fixed byte count, so progress
                 // is still shown but may not line up with the real size.
-                var total = response.Content.Headers.ContentLength ?? 319625534L;
+                var total = response.Content.Headers.ContentLength ?? KokoroModel.ApproxDownloadBytes;
                 using var src = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
                 using var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true);
                 var buf = new byte[1 << 20];
@@ -165,7 +165,9 @@ public sealed class VoiceAcquisitionService : IVoiceAcquisitionService
     private static void ExtractTarBz2(string archivePath, string destDir, CancellationToken ct)
     {
         Directory.CreateDirectory(destDir);
-        var basePath = Path.GetFullPath(destDir);
+        // The separator is part of the prefix, so a sibling folder whose name starts with the same
+        // text ("voices-x") does not count as inside.
+        var basePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destDir)) + Path.DirectorySeparatorChar;
         using var file = File.OpenRead(archivePath);
         using var bz = new BZip2InputStream(file);
         using var tar = new TarInputStream(bz, Encoding.UTF8);
@@ -177,8 +179,7 @@ public sealed class VoiceAcquisitionService : IVoiceAcquisitionService
             ct.ThrowIfCancellationRequested();
             var relative = entry.Name.Replace('/', Path.DirectorySeparatorChar);
             var dest = Path.GetFullPath(Path.Combine(destDir, relative));
-            // Entries that resolve outside the destination folder are skipped. This is a plain
-            // prefix test, so a sibling folder whose name starts with the same text also passes.
+            // Entries that resolve outside the destination folder are skipped.
             if (!dest.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)) continue; // path traversal guard
 
             if (entry.IsDirectory)

@@ -11,8 +11,9 @@ public static class KokoroModel
 
     public const string VoiceIdPrefix = "kokoro:";
 
-    /// <summary>The upstream bundle behind the voices folder.</summary>
-    public const string BundleUrl =
+    /// <summary>The upstream bundle behind the voices folder; settable so that another server
+    /// (a mirror, or a test's own) can serve it.</summary>
+    public static string BundleUrl { get; set; } =
         "https://github.com/k2-fsa/sherpa-onnx/releases/download/tts-models/kokoro-en-v0_19.tar.bz2";
 
     /// <summary>Approximate total size of the tarball in bytes.</summary>

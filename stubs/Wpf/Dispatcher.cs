@@ -55,7 +55,17 @@ public sealed class Dispatcher
     private void Run()
     {
         _current = this;
+        // As on WPF's UI thread, awaits and Progress<T> callbacks come back to this thread in order.
+        SynchronizationContext.SetSynchronizationContext(new Context(this));
         foreach (var action in _queue.GetConsumingEnumerable()) action();
+    }
+
+    private sealed class Context(Dispatcher dispatcher) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => dispatcher.BeginInvoke(() => d(state));
+
+        public override void Send(SendOrPostCallback d, object? state) =>
+            dispatcher.Invoke(() => d(state), DispatcherPriority.Send, CancellationToken.None, Timeout.InfiniteTimeSpan);
     }
 }
 

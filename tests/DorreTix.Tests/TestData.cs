@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using DorreTix.Models;
 using Xunit;
 
 // The tests share one per-user data folder, the kokoro model and the clipboard, so they run one
@@ -20,4 +21,15 @@ internal static class TestData
         Directory.CreateDirectory(root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
     }
+
+    /// <summary>The model files the neural engine looks for, empty, in the voices folder.</summary>
+    internal static void InstallModelFiles()
+    {
+        var dir = Path.Combine(AppInfo.VoicesDirectory, "kokoro-en-v0_19");
+        Directory.CreateDirectory(Path.Combine(dir, "espeak-ng-data"));
+        foreach (var name in new[] { "model.onnx", "voices.bin", "tokens.txt" })
+            File.WriteAllBytes(Path.Combine(dir, name), Array.Empty<byte>());
+    }
+
+    internal static void RemoveVoices() => Directory.Delete(AppInfo.VoicesDirectory, recursive: true);
 }
