@@ -16,6 +16,7 @@ public partial class App : Application
     private Thread? _showUiThread;
     private volatile bool _shuttingDown;
     private bool _lastReaderPanelEnabled;
+    private System.Windows.Threading.DispatcherTimer? _autoHideTimer;
 
     private FileLogger? _logger;
     private SettingsService? _settings;
@@ -122,6 +123,30 @@ public partial class App : Application
             // Pass activate false so that speech starting does not steal focus from the window the
             // text was read from.
             _nav.ShowReaderPanel(activate: false);
+        }
+
+        if (!_settings.Settings.AutoHideMiniPlayer) return;
+        if (state == PlaybackState.Speaking)
+        {
+            // Speech starting again cancels a pending hide. The players are no-activate windows,
+            // so showing one does not steal focus either.
+            _autoHideTimer?.Stop();
+            _nav.ShowPlayer();
+        }
+        else if (state == PlaybackState.Idle)
+        {
+            if (_autoHideTimer is null)
+            {
+                _autoHideTimer = new System.Windows.Threading.DispatcherTimer();
+                _autoHideTimer.Tick += (_, _) =>
+                {
+                    _autoHideTimer.Stop();
+                    _nav?.HidePlayer();
+                };
+            }
+            // The delay is read each time, so a change in Settings applies to the next hide.
+            _autoHideTimer.Interval = TimeSpan.FromSeconds(_settings.Settings.AutoHideDelaySeconds);
+            _autoHideTimer.Start();
         }
     }
 
@@ -271,6 +296,7 @@ public partial class App : Application
 
             if (_settings is not null) { try { _settings.Changed -= OnSettingsChanged; } catch { } }
             if (_controller is not null) { try { _controller.StateChanged -= OnControllerStateChanged; } catch { } }
+            try { _autoHideTimer?.Stop(); } catch { }
             try { _updates?.Dispose(); } catch { }
             try { _trayHost?.Dispose(); } catch { }
             try { _hotkeys?.Dispose(); } catch { }
