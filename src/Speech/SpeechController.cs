@@ -115,9 +115,9 @@ namespace DorreTix.Speech
                 return;
             }
 
-            // Submits before raising Speaking. If Speak throws, SubmitFromAbsoluteOffset sets Idle
-            // first, and the Speaking set afterwards then overrides it.
-            SubmitFromAbsoluteOffset(0, p);
+            // Submits before raising Speaking. If Speak throws, SubmitFromAbsoluteOffset has set
+            // Idle and Speaking is not raised.
+            if (!SubmitFromAbsoluteOffset(0, p)) return;
             SetStateAndRaise(PlaybackState.Speaking);
             RaiseProgress(0.0);
         }
@@ -145,7 +145,7 @@ namespace DorreTix.Speech
                 _previewing = false;
             }
 
-            SubmitFromAbsoluteOffset(0, p);
+            if (!SubmitFromAbsoluteOffset(0, p)) return;
             SetStateAndRaise(PlaybackState.Speaking);
             RaiseProgress(0.0);
         }
@@ -231,7 +231,7 @@ namespace DorreTix.Speech
                 p = _params;
             }
 
-            SubmitFromAbsoluteOffset(start, p);
+            if (!SubmitFromAbsoluteOffset(start, p)) return;
             SetStateAndRaise(PlaybackState.Speaking);
             RaiseProgress(ComputeProgress(start));
         }
@@ -543,7 +543,10 @@ namespace DorreTix.Speech
             }
         }
 
-        private void SubmitFromAbsoluteOffset(int absoluteStart, SpeechParameters p)
+        /// <summary>
+        /// Returns false when the engine threw; the state is then Idle.
+        /// </summary>
+        private bool SubmitFromAbsoluteOffset(int absoluteStart, SpeechParameters p)
         {
             string slice;
             lock (_gate)
@@ -559,6 +562,7 @@ namespace DorreTix.Speech
                 // Speak runs outside the lock, so completion or word events raised synchronously
                 // by the engine can take the lock without deadlocking.
                 _engine.Speak(slice, p);
+                return true;
             }
             catch (Exception ex)
             {
@@ -570,6 +574,7 @@ namespace DorreTix.Speech
 
                 RaiseStateChanged();
                 RaiseProgress(0.0);
+                return false;
             }
         }
 

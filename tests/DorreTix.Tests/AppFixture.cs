@@ -48,6 +48,17 @@ public sealed class AppFixture : IDisposable
         return done.Task;
     }
 
+    /// <summary>
+    /// Keeps the dispatcher busy until the returned gate is set, as a busy UI thread would: the
+    /// controller's state changes at once, while the engine's work waits in the queue.
+    /// </summary>
+    public ManualResetEventSlim HoldUi()
+    {
+        var gate = new ManualResetEventSlim();
+        Dispatcher.BeginInvoke(() => gate.Wait());
+        return gate;
+    }
+
     public void Dispose()
     {
         Updates.Dispose();

@@ -20,6 +20,7 @@ internal static class TestData
         var root = Path.Combine(Path.GetTempPath(), "dorretix-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(root, recursive: true);
     }
 
     /// <summary>The model files the neural engine looks for, empty, in the voices folder.</summary>
@@ -32,4 +33,11 @@ internal static class TestData
     }
 
     internal static void RemoveVoices() => Directory.Delete(AppInfo.VoicesDirectory, recursive: true);
+
+    /// <summary>Waits up to ten seconds for work on other threads to make the condition true.</summary>
+    internal static async Task WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition());
+    }
 }

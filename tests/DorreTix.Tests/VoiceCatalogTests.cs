@@ -1,6 +1,7 @@
 using DorreTix.Models;
 using DorreTix.Services;
 using DorreTix.Speech;
+using DorreTix.ViewModels;
 using Xunit;
 
 namespace DorreTix.Tests;
@@ -21,5 +22,25 @@ public class VoiceCatalogTests
                     "Windows built-in (basic)", "Windows voices (add via Settings)" },
             entries.Select(e => e.Category()).Distinct().Order());
         Assert.Equal(Enum.GetValues<AcquireKind>(), entries.Select(e => e.Acquire.Kind).Distinct().Order());
+    }
+}
+
+/// <summary>J11: the Voice Library over the program's own joined services.</summary>
+public class VoiceLibraryTests(AppFixture app) : IClassFixture<AppFixture>
+{
+    [Fact]
+    public void WithNeuralVoicesPresent_KokoroIsInstalledFirstAndSamples()
+    {
+        var vm = new VoiceLibraryViewModel(app.Catalog, app.Controller, app.Acquisition);
+        var kokoro = vm.Items[0];
+        Assert.Equal(("Kokoro 82M (11 English voices)", true), (kokoro.DisplayName, kokoro.IsInstalled));
+        Assert.All(vm.Items.Skip(1), i => Assert.False(i.IsInstalled));
+
+        var hold = app.HoldUi();
+        kokoro.SampleCommand.Execute(null);
+        Assert.Equal(PlaybackState.Speaking, app.Controller.State);
+        kokoro.StopSampleCommand.Execute(null);
+        Assert.Equal(PlaybackState.Idle, app.Controller.State);
+        hold.Set();
     }
 }
