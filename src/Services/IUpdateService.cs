@@ -19,7 +19,7 @@ namespace DorreTix.Services
         /// <summary>
         /// With autoDownload true, an update that is found is also downloaded and staged.
         /// </summary>
-        Task<UpdateInfo> CheckAsync(bool autoDownload = true, CancellationToken ct = default);
+        Task<UpdateInfo?> CheckAsync(bool autoDownload = true, CancellationToken ct = default);
         /// <summary>
         /// Applies the staged update; relaunch controls whether the app starts again afterwards.
         /// </summary>

@@ -53,7 +53,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
     /// logged and reported as <see cref="UpdateStatus.Error"/> rather than thrown, so the tray's
     /// check cannot take the app down.
     /// </summary>
-    public async Task<UpdateInfo> CheckAsync(bool autoDownload = true, CancellationToken ct = default)
+    public async Task<UpdateInfo?> CheckAsync(bool autoDownload = true, CancellationToken ct = default)
     {
         Report(UpdateStatus.Checking);
         try
@@ -63,7 +63,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             if (feed is null || !IsNewer(feed.Version))
             {
                 Report(UpdateStatus.UpToDate);
-                return null!;
+                return null;
             }
 
             var info = new UpdateInfo(feed.Version!, feed.Url ?? string.Empty);
@@ -89,13 +89,13 @@ public sealed class UpdateService : IUpdateService, IDisposable
         catch (OperationCanceledException)
         {
             Report(UpdateStatus.Idle);
-            return null!;
+            return null;
         }
         catch (Exception ex)
         {
             _logger.Error($"Update check against '{FeedUrl}' failed.", ex);
             Report(UpdateStatus.Error);
-            return null!;
+            return null;
         }
     }
 
