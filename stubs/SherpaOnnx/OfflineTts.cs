@@ -47,14 +47,9 @@ public delegate int OfflineTtsCallbackProgressWithArg(IntPtr samples, int n, flo
 
 public sealed class OfflineTtsGeneratedAudio : IDisposable
 {
-    internal OfflineTtsGeneratedAudio(float[] samples, int sampleRate)
-    {
-        Samples = samples;
-        SampleRate = sampleRate;
-    }
+    internal OfflineTtsGeneratedAudio(float[] samples) => Samples = samples;
 
     public float[] Samples { get; }
-    public int SampleRate { get; }
 
     public void Dispose() { }
 }
@@ -79,7 +74,7 @@ public sealed class OfflineTts : IDisposable
     public int SampleRate => Rate;
 
     public OfflineTtsGeneratedAudio Generate(string text, float speed, int sid) =>
-        new(Render(text, speed, sid), Rate);
+        new(Render(text, speed, sid));
 
     public OfflineTtsGeneratedAudio GenerateWithConfig(string text, OfflineTtsGenerationConfig config, OfflineTtsCallbackProgressWithArg callback)
     {
@@ -100,7 +95,7 @@ public sealed class OfflineTts : IDisposable
                 Marshal.FreeHGlobal(native);
             }
         }
-        return new OfflineTtsGeneratedAudio(all.ToArray(), Rate);
+        return new OfflineTtsGeneratedAudio(all.ToArray());
     }
 
     /// <summary>A 120 ms tone per word plus a 40 ms gap, both divided by the speed.</summary>

@@ -11,7 +11,6 @@ namespace System.Windows.Threading;
 
 public enum DispatcherPriority
 {
-    Normal = 9,
     Send = 10,
 }
 
@@ -76,24 +75,24 @@ public sealed class DispatcherTimer
     private int _generation;
 
     public TimeSpan Interval { get; set; }
-    public bool IsEnabled { get; private set; }
+    private bool _enabled;
     public event EventHandler? Tick;
 
     public void Start()
     {
         Stop();
-        IsEnabled = true;
+        _enabled = true;
         int generation = _generation;
         _timer = new Timer(_ => _dispatcher.BeginInvoke(() =>
         {
             // A tick queued before Stop or a restart is dropped, as WPF's timer never delivers it.
-            if (IsEnabled && generation == _generation) Tick?.Invoke(this, EventArgs.Empty);
+            if (_enabled && generation == _generation) Tick?.Invoke(this, EventArgs.Empty);
         }), null, Interval, Interval);
     }
 
     public void Stop()
     {
-        IsEnabled = false;
+        _enabled = false;
         _generation++;
         _timer?.Dispose();
         _timer = null;
