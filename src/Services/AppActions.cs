@@ -59,10 +59,12 @@ namespace DorreTix.Services
             // playing). With the default HotkeyWhilePlaying setting this toggles pause/resume.
             if (isPlaying)
             {
-                // Any setting other than ReadNewSelection toggles. With ReadNewSelection, this path
-                // does nothing, and the capture-nothing case stays silent.
+                // Any setting other than ReadNewSelection toggles. With ReadNewSelection there is
+                // no new selection to read, so the current reading is stopped.
                 if (settings.HotkeyWhilePlaying != HotkeyPlayingBehavior.ReadNewSelection)
                     _controller.TogglePauseResume();
+                else
+                    _controller.Stop();
                 return;
             }
 

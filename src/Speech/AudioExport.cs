@@ -14,7 +14,8 @@ public static class AudioExport
         // Media Foundation is started once per process and never shut down here.
         if (!_mfStarted) { MediaFoundationApi.Startup(); _mfStarted = true; }
         using var reader = new AudioFileReader(wavPath);
-        // bitRate is in bits per second, so the default 192_000 is 192 kbps.
-        MediaFoundationEncoder.EncodeToMp3(reader, mp3Path, bitRate);
+        // bitRate is in bits per second, so the default 192_000 is 192 kbps. The reader yields
+        // 32-bit float samples and the MP3 encoder takes 16-bit PCM, so they are converted.
+        MediaFoundationEncoder.EncodeToMp3(new SampleToWaveProvider16(reader), mp3Path, bitRate);
     }
 }

@@ -457,11 +457,12 @@ namespace DorreTix.Speech
             bool generated = !ReferenceEquals(e.Prompt, current);
 
             // Clear only our own prompt. A late completion from a cancelled prompt must not wipe
-            // the reference to the newer one that is still playing.
+            // the reference to the newer one that is still playing, nor may this one if Speak
+            // has stored a newer prompt since it was read.
             if (!generated)
-                _currentPrompt = null;
+                Interlocked.CompareExchange(ref _currentPrompt, null, current);
 
-            RaiseSpeakCompleted(new SpeakCompletedEventArgs(generated, null));
+            RaiseSpeakCompleted(new SpeakCompletedEventArgs(generated, e.Error));
         }
 
         private void RaiseSpeakCompleted(SpeakCompletedEventArgs args)
@@ -524,9 +525,10 @@ namespace DorreTix.Speech
             }
             catch (Exception ex)
             {
-                // Failures are logged only. The caller gets no exception and no result, and a
-                // partial file may remain at wavPath.
+                // Failures are logged and passed on to the caller; a partial file may remain at
+                // wavPath.
                 _logger.Error("Failed to export speech to WAV '" + wavPath + "'.", ex);
+                throw;
             }
             finally
             {

@@ -621,8 +621,7 @@ public sealed class SherpaOnnxTtsEngine : ITtsEngine, IDisposable
 
     private void MaybeStartPlayback(int gen)
     {
-        // A paused utterance never starts here; Resume resumes only output that had already
-        // started.
+        // A paused utterance never starts here; Resume starts it once it is unpaused.
         if (gen != _activeGen || _playStarted || _isPaused || _output is null || _buffer is null) return;
 
         bool ready = _buffer.BufferedDuration >= LeadCushion ||
@@ -770,9 +769,10 @@ public sealed class SherpaOnnxTtsEngine : ITtsEngine, IDisposable
     /// <inheritdoc />
     public void Pause() => OnUi(() =>
     {
-        if (_output != null && _playStarted && !_isPaused)
+        // Before playback has started the flag alone holds it back (see MaybeStartPlayback).
+        if (_output != null && !_isPaused)
         {
-            _output.Pause();
+            if (_playStarted) _output.Pause();
             _isPaused = true;
         }
     });
@@ -783,7 +783,8 @@ public sealed class SherpaOnnxTtsEngine : ITtsEngine, IDisposable
         if (_output != null && _isPaused)
         {
             _isPaused = false;
-            _output.Play();
+            if (_playStarted) _output.Play();
+            else MaybeStartPlayback(_activeGen);
         }
     });
 
@@ -833,7 +834,8 @@ public sealed class SherpaOnnxTtsEngine : ITtsEngine, IDisposable
     /// <inheritdoc />
     public void SpeakToWavFile(string text, SpeechParameters p, string wavPath)
     {
-        if (string.IsNullOrWhiteSpace(text) || !EnsureLoaded()) return;
+        if (string.IsNullOrWhiteSpace(text)) return;
+        if (!EnsureLoaded()) throw new InvalidOperationException("The Kokoro neural model is not loaded.");
 
         OfflineTts tts;
         int numSpeakers;
@@ -889,6 +891,7 @@ public sealed class SherpaOnnxTtsEngine : ITtsEngine, IDisposable
         catch (Exception ex)
         {
             _logger.Error($"Kokoro WAV export to '{wavPath}' failed.", ex);
+            throw;
         }
         finally
         {

@@ -142,6 +142,7 @@ namespace DorreTix.Speech
 
                 _submittedBaseOffset = 0;
                 _currentSentenceStartOffset = 0;
+                _lastSpokenAbsoluteOffset = 0;
                 _previewing = false;
             }
 
@@ -413,6 +414,7 @@ namespace DorreTix.Speech
             catch (Exception ex)
             {
                 _logger.Error($"Failed to export WAV to '{wavPath}'.", ex);
+                throw;
             }
         }
 
@@ -441,7 +443,7 @@ namespace DorreTix.Speech
             {
                 _engine.SpeakToWavFile(text, p, tempWav);
                 // 192000 is passed as the bitrate argument. Errors here propagate to the caller,
-                // unlike the WAV export.
+                // as in the WAV export.
                 AudioExport.WavToMp3(tempWav, mp3Path, 192000);
             }
             finally

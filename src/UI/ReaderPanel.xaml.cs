@@ -100,6 +100,16 @@ public partial class ReaderPanel : Window
             });
         }
 
+        // Text between a spoken position that lags the highlight and the highlight itself is not
+        // read yet.
+        if (spokenPrefixEnd < highlightStart)
+        {
+            inlines.Add(new Run(Slice(full, spokenPrefixEnd, highlightStart - spokenPrefixEnd))
+            {
+                Foreground = ResolveBrush("Brush.Text", Brushes.Black),
+            });
+        }
+
         if (highlightLength > 0)
         {
             _currentWordRun = new Run(Slice(full, highlightStart, highlightLength))

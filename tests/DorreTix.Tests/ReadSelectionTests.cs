@@ -24,7 +24,7 @@ public class ReadSelectionTests(AppFixture app) : IClassFixture<AppFixture>
         Assert.Equal(PlaybackState.Paused, controller.State);
         app.Settings.Update(s => s.HotkeyWhilePlaying = HotkeyPlayingBehavior.ReadNewSelection);
         app.Actions.ReadCurrentSelection();
-        Assert.Equal(PlaybackState.Paused, controller.State);
+        Assert.Equal(PlaybackState.Idle, controller.State);
         hold.Set();
         await TestData.WaitFor(() => controller.State == PlaybackState.Idle);
 
