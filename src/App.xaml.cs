@@ -175,15 +175,15 @@ public partial class App : Application
 
         // Hotkey ids 1–4 must match the cases in OnHotkeyPressed.
         BoundReadSelectionHotkey = RegisterWithFallback(
-            1,
+            HotkeyIds.ReadSelection,
             s.ReadSelectionHotkey,
             ReadSelectionFallbacks,
             "Read selection",
             persist: spec => _settings.Update(x => x.ReadSelectionHotkey = spec));
 
-        TryRegister(2, s.StopHotkey, "Stop");
-        TryRegister(3, s.PauseResumeHotkey, "Pause/Resume");
-        TryRegister(4, s.ReadClipboardHotkey, "Read clipboard");
+        TryRegister(HotkeyIds.Stop, s.StopHotkey, "Stop");
+        TryRegister(HotkeyIds.PauseResume, s.PauseResumeHotkey, "Pause/Resume");
+        TryRegister(HotkeyIds.ReadClipboard, s.ReadClipboardHotkey, "Read clipboard");
     }
 
     private string RegisterWithFallback(int id, HotkeySpec preferred, HotkeySpec[] fallbacks, string label, Action<HotkeySpec> persist)
@@ -242,10 +242,10 @@ public partial class App : Application
         {
             // The reader actions hand the text to the controller and return, so the hotkey
             // handler never waits on reading.
-            case 1: _readerActions?.ReadCurrentSelection(); break;
-            case 2: _readerActions?.Stop(); break;
-            case 3: _readerActions?.TogglePauseResume(); break;
-            case 4: _readerActions?.ReadClipboard(); break;
+            case HotkeyIds.ReadSelection: _readerActions?.ReadCurrentSelection(); break;
+            case HotkeyIds.Stop: _readerActions?.Stop(); break;
+            case HotkeyIds.PauseResume: _readerActions?.TogglePauseResume(); break;
+            case HotkeyIds.ReadClipboard: _readerActions?.ReadClipboard(); break;
         }
     }
 

@@ -255,10 +255,10 @@ public partial class SettingsViewModel : ObservableObject
         // Ids outside 1–4 match no case, so Update runs but changes nothing.
         switch (id)
         {
-            case 1: s.ReadSelectionHotkey = spec; break;
-            case 2: s.StopHotkey = spec; break;
-            case 3: s.PauseResumeHotkey = spec; break;
-            case 4: s.ReadClipboardHotkey = spec; break;
+            case HotkeyIds.ReadSelection: s.ReadSelectionHotkey = spec; break;
+            case HotkeyIds.Stop: s.StopHotkey = spec; break;
+            case HotkeyIds.PauseResume: s.PauseResumeHotkey = spec; break;
+            case HotkeyIds.ReadClipboard: s.ReadClipboardHotkey = spec; break;
         }
     });
 
@@ -267,10 +267,10 @@ public partial class SettingsViewModel : ObservableObject
         var s = _settings.Settings;
         (int Id, HotkeySpec Spec, string Name)[] all =
         {
-            (1, s.ReadSelectionHotkey, "Read selection"),
-            (2, s.StopHotkey, "Stop"),
-            (3, s.PauseResumeHotkey, "Pause / resume"),
-            (4, s.ReadClipboardHotkey, "Read clipboard"),
+            (HotkeyIds.ReadSelection, s.ReadSelectionHotkey, "Read selection"),
+            (HotkeyIds.Stop, s.StopHotkey, "Stop"),
+            (HotkeyIds.PauseResume, s.PauseResumeHotkey, "Pause / resume"),
+            (HotkeyIds.ReadClipboard, s.ReadClipboardHotkey, "Read clipboard"),
         };
         foreach (var entry in all)
         {
