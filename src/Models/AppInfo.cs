@@ -17,8 +17,8 @@ public static class AppInfo
 
     private static string ResolveVersion()
     {
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-        var info = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var assembly = Assembly.GetExecutingAssembly();
+        var info = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(info))
         {
             // Strip any "+build-metadata" suffix for a clean display string ("2.0.1" rather than "2.0.1+abc1234").
@@ -27,8 +27,8 @@ public static class AppInfo
             // "2.0.1".
             return plus < 0 ? info : info[..plus];
         }
-        var asm = assembly.GetName().Version;
-        return asm is null ? "2.0.0" : $"{asm.Major}.{asm.Minor}.{asm.Build}.{asm.Revision}";
+        var version = assembly.GetName().Version;
+        return version is null ? "2.0.0" : $"{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
     }
 
     /// <summary>Local mutex name that enforces a single DorreTix instance per session.</summary>

@@ -454,15 +454,15 @@ namespace DorreTix.Speech
             // The flag is true when the finished prompt is not the one last queued, which covers
             // prompts dropped by SpeakAsyncCancelAll in Speak, Stop or Dispose. Only the current
             // prompt's own completion yields false.
-            bool generated = !ReferenceEquals(e.Prompt, current);
+            bool cancelled = !ReferenceEquals(e.Prompt, current);
 
             // Clear only our own prompt. A late completion from a cancelled prompt must not wipe
             // the reference to the newer one that is still playing, nor may this one if Speak
             // has stored a newer prompt since it was read.
-            if (!generated)
+            if (!cancelled)
                 Interlocked.CompareExchange(ref _currentPrompt, null, current);
 
-            RaiseSpeakCompleted(new SpeakCompletedEventArgs(generated, e.Error));
+            RaiseSpeakCompleted(new SpeakCompletedEventArgs(cancelled, e.Error));
         }
 
         private void RaiseSpeakCompleted(SpeakCompletedEventArgs args)

@@ -471,11 +471,11 @@ namespace DorreTix.Speech
                 _lastSpokenAbsoluteOffset = absolute;   // remember for settings re-speak
                 total = _currentText.Length;
 
-                var newStart = IndexOfSentenceContaining(absolute);
+                var sentenceIndex = IndexOfSentenceContaining(absolute);
                 // IndexOfSentenceContaining returns -1 when there are no sentences. This check
                 // keeps that from being used as an index.
-                if (newStart >= 0 && newStart < _sentences.Count)
-                    _currentSentenceStartOffset = _sentences[newStart].Start;
+                if (sentenceIndex >= 0 && sentenceIndex < _sentences.Count)
+                    _currentSentenceStartOffset = _sentences[sentenceIndex].Start;
 
                 if (e.CharacterCount == 0)
                 {
@@ -488,9 +488,9 @@ namespace DorreTix.Speech
                         var word = WordSpanAt(absolute);
                         rebased = new WordSpokenEventArgs(word.Start, word.Length, string.Empty);
                     }
-                    else if (newStart >= 0 && newStart < _sentences.Count)
+                    else if (sentenceIndex >= 0 && sentenceIndex < _sentences.Count)
                     {
-                        var sent = _sentences[newStart];
+                        var sent = _sentences[sentenceIndex];
                         rebased = new WordSpokenEventArgs(sent.Start, sent.Length, string.Empty);
                     }
                     else

@@ -54,10 +54,10 @@ public partial class ExpandedPlayer : Window
     {
         base.OnSourceInitialized(e);
         var hwnd = new WindowInteropHelper(this).Handle;
-        var ex = Win32.GetWindowLong(hwnd, -20);
+        var exStyle = Win32.GetWindowLong(hwnd, -20);
         // -20 is GWL_EXSTYLE; existing extended styles are kept by OR-ing in the two flags. This
         // needs the HWND, which exists only from SourceInitialized on.
-        Win32.SetWindowLong(hwnd, -20, ex | 0x08000000 /*WS_EX_NOACTIVATE*/ | 0x00000080 /*WS_EX_TOOLWINDOW*/);
+        Win32.SetWindowLong(hwnd, -20, exStyle | 0x08000000 /*WS_EX_NOACTIVATE*/ | 0x00000080 /*WS_EX_TOOLWINDOW*/);
         HwndSource.FromHwnd(hwnd)?.AddHook(NoActivateHook);
     }
 
