@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J7, J8 and J9 through the view models, on the real controller and settings.</summary>
+/// <summary>The mini player, the expanded player and the reader panel through the view models, on the real controller and settings.</summary>
 public class PlayerViewModelTests
 {
     private readonly ControllerRig _rig = new();

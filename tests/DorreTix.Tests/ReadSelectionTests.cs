@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J2: the read-selection hotkey, on the program's own joined services.</summary>
+/// <summary>The read-selection hotkey, on the program's own joined services.</summary>
 public class ReadSelectionTests(AppFixture app) : IClassFixture<AppFixture>
 {
     [Fact]

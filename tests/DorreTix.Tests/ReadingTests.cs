@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J3, J5, J6 and J12 on the program's own joined services and the neural engine.</summary>
+/// <summary>Reading the clipboard and typed text, the reading pipeline and export, on the program's own joined services and the neural engine.</summary>
 public class ReadingTests(AppFixture app) : IClassFixture<AppFixture>
 {
     private async Task Finished() => await TestData.WaitFor(() => app.Controller.State == PlaybackState.Idle);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J16: the settings file and the daily log.</summary>
+/// <summary>The settings file and the daily log.</summary>
 public class SettingsServiceTests
 {
     private readonly FileLogger _logger = new();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J10 and J15 through the Settings view model.</summary>
+/// <summary>Settings and start with Windows through the Settings view model.</summary>
 public class SettingsViewModelTests
 {
     private readonly ControllerRig _rig = new();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>The controller's rules, over an engine double (J4, J6).</summary>
+/// <summary>The controller's rules, over an engine double.</summary>
 public class SpeechControllerTests
 {
     private const string Text = "One two. Three four. Five six.";

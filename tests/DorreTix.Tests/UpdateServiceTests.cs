@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DorreTix.Tests;
 
-/// <summary>J13 against a feed served on 127.0.0.1.</summary>
+/// <summary>Updates against a feed served on 127.0.0.1.</summary>
 public sealed class UpdateServiceTests : IClassFixture<AppFixture>, IDisposable
 {
     private readonly AppFixture _app;

@@ -25,7 +25,7 @@ public class VoiceCatalogTests
     }
 }
 
-/// <summary>J11: the Voice Library over the program's own joined services.</summary>
+/// <summary>The Voice Library over the program's own joined services.</summary>
 public class VoiceLibraryTests(AppFixture app) : IClassFixture<AppFixture>
 {
     [Fact]
